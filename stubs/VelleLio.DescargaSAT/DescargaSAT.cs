@@ -49,7 +49,8 @@ namespace VelleLio.DescargaSAT
             #region Captcha
             // The image and the answer share the name fileConsultaSAT in the executable folder.
             string rutaBase = AppDomain.CurrentDomain.BaseDirectory + fileConsultaSAT;
-            File.Delete(rutaBase + ".txt");
+            string rutaRespuesta = rutaBase + ".txt";
+            File.Delete(rutaRespuesta);
             string codigo = new Random().Next(10000, 100000).ToString();
             using (Bitmap imagen = new Bitmap(150, 57))
             using (Graphics g = Graphics.FromImage(imagen))
@@ -70,14 +71,14 @@ namespace VelleLio.DescargaSAT
                 Thread.Sleep(500);
                 try
                 {
-                    if (File.Exists(rutaBase + ".txt"))
-                        respuesta = File.ReadAllText(rutaBase + ".txt").Trim();
+                    if (File.Exists(rutaRespuesta))
+                        respuesta = File.ReadAllText(rutaRespuesta).Trim();
                 }
                 catch (IOException)
                 {
                 }
             }
-            File.Delete(rutaBase + ".txt");
+            File.Delete(rutaRespuesta);
             try
             {
                 File.Delete(rutaBase + ".jpg");
@@ -89,20 +90,26 @@ namespace VelleLio.DescargaSAT
             #endregion
 
             #region Descarga
-            var comprobantes = Directory.GetFiles(portal, "*.xml").Select(archivo => new { archivo, xml = XDocument.Load(archivo) }).ToList();
+            // Each portal CFDI is read once: its day, the RFC of the side asked for and its UUID.
+            var comprobantes = Directory.GetFiles(portal, "*.xml").Select(archivo =>
+            {
+                XElement comprobante = XDocument.Load(archivo).Root;
+                return new
+                {
+                    archivo,
+                    dia = DateTime.Parse((string)comprobante.Attribute("Fecha"), CultureInfo.InvariantCulture).Date,
+                    rfc = (string)comprobante.Element(lado).Attribute("Rfc"),
+                    uuid = (string)comprobante.Descendants(tfd + "TimbreFiscalDigital").First().Attribute("UUID")
+                };
+            }).ToList();
             for (DateTime dia = inicio; dia <= fin; dia = dia.AddDays(1))
             {
                 File.WriteAllText(Path.Combine(carpetaConsulta, "fechaDescargando.txt"), dia.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));
-                foreach (var c in comprobantes)
+                foreach (var c in comprobantes.Where(x => x.dia == dia
+                    && string.Equals(x.rfc, rfc_Usuario, StringComparison.OrdinalIgnoreCase)
+                    && (string.IsNullOrEmpty(uuid) || string.Equals(uuid, x.uuid, StringComparison.OrdinalIgnoreCase))))
                 {
-                    XElement comprobante = c.xml.Root;
-                    string uuidCfdi = (string)comprobante.Descendants(tfd + "TimbreFiscalDigital").First().Attribute("UUID");
-                    if (DateTime.Parse((string)comprobante.Attribute("Fecha"), CultureInfo.InvariantCulture).Date == dia
-                        && string.Equals((string)comprobante.Element(lado).Attribute("Rfc"), rfc_Usuario, StringComparison.OrdinalIgnoreCase)
-                        && (string.IsNullOrEmpty(uuid) || string.Equals(uuid, uuidCfdi, StringComparison.OrdinalIgnoreCase)))
-                    {
-                        File.Copy(c.archivo, Path.Combine(carpetaConsulta, uuidCfdi + ".xml"), true);
-                    }
+                    File.Copy(c.archivo, Path.Combine(carpetaConsulta, c.uuid + ".xml"), true);
                 }
                 // The portal's pace: one answer a second.
                 Thread.Sleep(1000);
