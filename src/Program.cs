@@ -10,14 +10,15 @@ namespace ConsolaDescargaSAT
     {
         static void Main(string[] args)
         {
-            // The list includes this process, so with two or more instances running every one of
-            // them is ended, this one included.
+            // The list includes this process, so with two or more instances running the others are
+            // ended and this one goes on.
             Process[] prs = Process.GetProcessesByName("ConsolaDescargaSAT");
             if (prs.Count<Process>() > 1)
             {
                 foreach (Process pr in prs)
                 {
-                    pr.Kill();
+                    if (pr.Id != Process.GetCurrentProcess().Id)
+                        pr.Kill();
                 }
             }
 
@@ -228,6 +229,7 @@ namespace ConsolaDescargaSAT
 
 
             System.Threading.Timer tmr = null;
+            descargando = true;
 
             // Each second it redraws the progress screen while descargando is true; a tick that
             // finds it false stops the timer.
@@ -292,7 +294,6 @@ namespace ConsolaDescargaSAT
                 }
             }, null, 0, 1000);
             #endregion
-            descargando = true;
 
             #region DLL
 

@@ -39,8 +39,11 @@ namespace ConsolaDescargaSAT
 
         private void ColocarImagen()
         {
-            // Every attempt, each retry included, first waits 4 seconds.
+            // Every attempt, each retry included, first waits 4 seconds; once the window is closed
+            // there are no more attempts.
             Thread.Sleep(4000);
+            if (this.IsDisposed)
+                return;
             try
             {
                 if (File.Exists(_ruta))
@@ -50,10 +53,16 @@ namespace ConsolaDescargaSAT
                     if (finfo.Length > 0)
                     {
                         System.IO.Stream imageStreamSource = null;
-                        imageStreamSource = File.Open(_ruta, FileMode.Open);
-                        imgCaptcha.Image = Image.FromStream(imageStreamSource);
-                        lblcaptcha.Text = "";
-                        txtCaptcha.Focus();
+                        // The image is read into memory so the file is not left open.
+                        imageStreamSource = new MemoryStream(File.ReadAllBytes(_ruta));
+                        Image imagen = Image.FromStream(imageStreamSource);
+                        // The controls are changed on the window's own thread.
+                        this.Invoke(new MethodInvoker(() =>
+                        {
+                            imgCaptcha.Image = imagen;
+                            lblcaptcha.Text = "";
+                            txtCaptcha.Focus();
+                        }));
                     }
                     else
                         ColocarImagen();

@@ -85,7 +85,7 @@ namespace VelleLio.DescargaSAT
             }
             catch (IOException)
             {
-                // The window may still hold the image open.
+                // The window may be reading the image at that moment.
             }
             #endregion
 

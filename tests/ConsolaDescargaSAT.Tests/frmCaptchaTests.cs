@@ -36,6 +36,9 @@ namespace ConsolaDescargaSAT.Tests
                 Application.DoEvents();
             Assert.Equal("", Control<Label>(forma, "lblcaptcha").Text);
             Assert.NotNull(Control<PictureBox>(forma, "imgCaptcha").Image);
+            // The window has let go of the image, so the library can write another over it.
+            File.WriteAllText(ruta, "");
+            File.Delete(ruta);
 
             Control<TextBox>(forma, "txtCaptcha").Text = "A1b2C";
             Control<Button>(forma, "btnCaptcha").PerformClick();
