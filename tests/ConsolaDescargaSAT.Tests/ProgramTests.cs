@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ConsolaDescargaSAT.Tests
 {
-    // Runs of the program go one at a time: a second running instance makes Main end them all.
+    // Runs of the program go one at a time: a second running instance makes Main end the first.
     [Collection("Programa")]
     public class ProgramTests
     {
