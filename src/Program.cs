@@ -13,7 +13,7 @@ namespace ConsolaDescargaSAT
             // The list includes this process, so with two or more instances running the others are
             // ended and this one goes on.
             Process[] prs = Process.GetProcessesByName("ConsolaDescargaSAT");
-            if (prs.Count<Process>() > 1)
+            if (prs.Length > 1)
             {
                 foreach (Process pr in prs)
                 {
@@ -241,7 +241,7 @@ namespace ConsolaDescargaSAT
                     {
                         try
                         {
-                            int NoFacturas = Directory.GetFiles(rutaDesc).Where(P => P.ToString().ToLower().EndsWith(".xml")).Count();
+                            int NoFacturas = Directory.GetFiles(rutaDesc).Where(P => P.ToLower().EndsWith(".xml")).Count();
                             // The "#,##" format prints nothing for zero, hence the "0" shown for
                             // an empty result; 1234 prints as "1,234" where the group separator is
                             // a comma.
