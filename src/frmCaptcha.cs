@@ -52,9 +52,8 @@ namespace ConsolaDescargaSAT
                     // A file that exists but is still empty counts as not ready.
                     if (finfo.Length > 0)
                     {
-                        System.IO.Stream imageStreamSource = null;
                         // The image is read into memory so the file is not left open.
-                        imageStreamSource = new MemoryStream(File.ReadAllBytes(_ruta));
+                        Stream imageStreamSource = new MemoryStream(File.ReadAllBytes(_ruta));
                         Image imagen = Image.FromStream(imageStreamSource);
                         // The controls are changed on the window's own thread.
                         this.Invoke(new MethodInvoker(() =>
