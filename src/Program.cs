@@ -299,7 +299,7 @@ namespace ConsolaDescargaSAT
 
             // args[4] and args[11] are parsed here, so values that are present but not a number or
             // not true/false throw at this point.
-            String cmds = DescargaSAT.SolicitarDescargaMasivaSAT(
+            String errores = DescargaSAT.SolicitarDescargaMasivaSAT(
                 args[0],
                 args[1],
                 args[2],
@@ -323,16 +323,16 @@ namespace ConsolaDescargaSAT
 
             // Non-empty text returned by the library is saved as errores.txt in UTF-16, recreating
             // the output folder if it is gone.
-            if (!string.IsNullOrEmpty(cmds))
+            if (!string.IsNullOrEmpty(errores))
             {
                 if (Directory.Exists(rutaDesc))
                 {
-                    File.WriteAllText(rutaDesc + "\\errores.txt", cmds, System.Text.Encoding.Unicode);
+                    File.WriteAllText(rutaDesc + "\\errores.txt", errores, System.Text.Encoding.Unicode);
                 }
                 else
                 {
                     Directory.CreateDirectory(rutaDesc);
-                    File.WriteAllText(rutaDesc + "\\errores.txt", cmds, System.Text.Encoding.Unicode);
+                    File.WriteAllText(rutaDesc + "\\errores.txt", errores, System.Text.Encoding.Unicode);
                 }
             }
 
